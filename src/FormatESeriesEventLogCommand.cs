@@ -248,7 +248,7 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                 // When there is only one Data element, every placeholder gets that same value. An
                 // index beyond the list makes the access fail inside the try, so the placeholder
                 // stays as it is.
-                for (int i = 1; i <= 10; i++)
+                for (int i = 10; i >= 1; i--)
                 {
                     String value = String.Format("%{0}", i);
 
@@ -256,9 +256,6 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                     {
                         try
                         {
-                            // When a message has 10 or more placeholders, %1 also matches the
-                            // start of "%10", so %10 gets replaced with the %1 value followed by a
-                            // "0".
                             if (eventDataList.Count == 1)
                             {
                                 DebugPrint

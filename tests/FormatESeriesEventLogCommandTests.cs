@@ -79,6 +79,20 @@ namespace GaldaLor.ESeries.PowerShell.Tests
         }
 
         [Fact]
+        public void SystemMessageFillsPercentTenWithTheTenthData()
+        {
+            Assert.Contains
+            (
+                ",Message,First A; tenth J.,EventData,",
+                RunOne
+                (
+                    "$ec.Events.Event[0].LogMessageText = 'First %1, tenth %10.'; " +
+                    "Format-ESeriesEventLog (Record ((Sample SystemEvent) -replace '<Data>A</Data>', ((1..10 | ForEach-Object { \"<Data>$([char](64 + $_))</Data>\" }) -join ''))) $ec $bc"
+                )
+            );
+        }
+
+        [Fact]
         public void OtherChannelRecordDecodesDriverFieldsAndComponents()
         {
             Assert.Equal
