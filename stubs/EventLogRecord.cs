@@ -64,12 +64,20 @@ namespace System.Diagnostics.Eventing.Reader
 
         public byte? Level
         {
-            get { return (SystemValue("e:Level") == null) ? (byte?)null : Byte.Parse(SystemValue("e:Level")); }
+            get
+            {
+                String value = SystemValue("e:Level");
+                return (value == null) ? (byte?)null : Byte.Parse(value);
+            }
         }
 
         public short? Opcode
         {
-            get { return (SystemValue("e:Opcode") == null) ? (short?)null : Int16.Parse(SystemValue("e:Opcode")); }
+            get
+            {
+                String value = SystemValue("e:Opcode");
+                return (value == null) ? (short?)null : Int16.Parse(value);
+            }
         }
 
         public DateTime? TimeCreated
@@ -88,7 +96,11 @@ namespace System.Diagnostics.Eventing.Reader
 
         public long? RecordId
         {
-            get { return (SystemValue("e:EventRecordID") == null) ? (long?)null : Int64.Parse(SystemValue("e:EventRecordID")); }
+            get
+            {
+                String value = SystemValue("e:EventRecordID");
+                return (value == null) ? (long?)null : Int64.Parse(value);
+            }
         }
 
         public IList<EventProperty> Properties
