@@ -105,9 +105,10 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                     {
                         if (m_EnableTracing)
                         {
-                            // A new listener is added on every record that has tracing enabled, so
-                            // Trace output is repeated once for each record already processed.
-                            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(Console.Out));
+                            // The listener of an earlier traced record is replaced, not added again,
+                            // so listeners do not pile up in the session.
+                            System.Diagnostics.Trace.Listeners.Remove("FormatESeriesEventLog");
+                            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.TextWriterTraceListener(Console.Out, "FormatESeriesEventLog"));
                             System.Diagnostics.Trace.AutoFlush = true;
                         }
                         FormatEventLogEntry();
@@ -162,13 +163,13 @@ namespace GaldaLor.ESeries.PowerShell.Commands
 
                 XmlNodeList eventBinaryDataList = eventLogXmlFile.GetElementsByTagName("Binary");
 
-                // Item(0) returns null when the record has no Binary element; baseComponentData is
-                // read later without any check.
+                // Item(0) returns null when the record has no Binary element; only a record without
+                // an event definition allows for that later.
                 baseComponentData = eventBinaryDataList.Item(0);
             }
             else
             {
-                eventOpcode = m_EventLogEntry.Opcode.Value;
+                eventOpcode = m_EventLogEntry.Opcode ?? m_OpCodeDefaultOffset;
 
                 eventLevel = m_EventLogEntry.Level.Value;
 
@@ -215,7 +216,7 @@ namespace GaldaLor.ESeries.PowerShell.Commands
             {
                 // When no event definition matches, the raw binary text is written as EventData
                 // without decoding, and the method ends here.
-                m_FormattedEventLog.AppendFormat("Message,{0},EventData,{1}", eventMessage, baseComponentData.InnerText.ToString());
+                m_FormattedEventLog.AppendFormat("Message,{0},EventData,{1}", eventMessage, (baseComponentData == null) ? "" : baseComponentData.InnerText.ToString());
 
                 WriteObject(m_FormattedEventLog.ToString()); 
 
@@ -300,11 +301,10 @@ namespace GaldaLor.ESeries.PowerShell.Commands
             else
             {
                 // On other channels, placeholders start at %8, and the first 7 properties are not
-                // used for substitution. Placeholders above the property count throw, because
-                // there is no try around them.
+                // used for substitution. Placeholders above the property count stay as they are.
                 if (m_EventLogEntry.Properties.Count > 7)
                 {
-                    for (int i = 8; i <= 18; i++)
+                    for (int i = 8; i <= 18 && i <= m_EventLogEntry.Properties.Count; i++)
                     {
                         String value = String.Format("%{0}", i);
 
@@ -398,9 +398,9 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                 {
                     m_FormattedEventLog.AppendFormat(",>>>ERROR: ComponentNotFound({0};{1}) <<<,", componentVersion, componentLength);
 
-                    // A missing definition skips forward by componentLength. On System logs that
+                    // A missing definition skips forward by componentLength bytes. On System logs that
                     // length is 0, so the following components are read from misaligned positions.
-                    m_EvtDataOffset = m_EvtDataOffset + componentLength;
+                    m_EvtDataOffset = m_EvtDataOffset + (componentLength * 2);
 
                     continue;
                 }
@@ -430,6 +430,12 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                     // Sub-components are looked up with the parent's version, and the lookup
                     // returns null when there is no match.
                     XmlNode dsmComponentNode = GetDsmComponentByName(baseComponentList[k].InnerText, componentVersion);
+                    if (dsmComponentNode == null)
+                    {
+                        m_FormattedEventLog.AppendFormat(",>>>ERROR: ComponentNotFound({0};{1}) <<<,", componentVersion, componentLength);
+
+                        continue;
+                    }
 
                     DumpDsmComponent(dsmComponentNode, baseComponentData);
                 }
@@ -443,7 +449,7 @@ namespace GaldaLor.ESeries.PowerShell.Commands
         private void DumpDsmComponent(XmlNode BaseComponent, XmlNode EventData)
         {
             // Get Component Fields
-            string pathString = String.Format("//*[@Id='{0}']/*/*", BaseComponent.Attributes.GetNamedItem("Id").InnerText);
+            string pathString = String.Format("//*[@Id='{0}' and @Version='{1}']/*/*", BaseComponent.Attributes.GetNamedItem("Id").InnerText, BaseComponent.Attributes.GetNamedItem("Version").InnerText);
 
             XmlNodeList componentFieldList = BaseComponent.SelectNodes(pathString);
 
@@ -649,8 +655,9 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                     {
                         string wsChar = FieldData.Substring(0, DataLength * 2);
 
+                        // Each little-endian code unit is byte-swapped: "5600" becomes "V".
                         for (int index_loop = 0; index_loop < wsChar.Length; index_loop = index_loop + 4)
-                            result = result + (char)Int16.Parse(wsChar.Substring(index_loop, 4), System.Globalization.NumberStyles.AllowHexSpecifier);
+                            result = result + (char)Int16.Parse(wsChar.Substring(index_loop + 2, 2) + wsChar.Substring(index_loop, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
 
                         break;
                     }

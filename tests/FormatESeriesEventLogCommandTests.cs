@@ -71,7 +71,7 @@ namespace GaldaLor.ESeries.PowerShell.Tests
             (
                 Header(100, 15, 30, 2, "Error", 1, "N/A", 5120) +
                 "Message,Controller A lost access to volume VOL1; status 0xC000009D.," +
-                "EventData,0F02240003000000010004C0100000009D0000C02A00000001004354524C41303031D0C2B798A00004200056004F004C0031070000000C0003000000," +
+                "EventData,0F02240003000000010004C0100000009D0000C02A00000001004354524C41303031D0C2B798A000042056004F004C003100070000000C0003000000," +
                 "MajorFunctionCode,0F,RetryCount,02,TotalBaseComponentLength,36,NumberBaseComponents,3,ErrorCode,C0040001,UniqueErrorValue,00000010,FinalStatus,C000009D,SequenceNumber,42," +
                 "ControllerId,1,Model,CTRLA001,WorldWideName,200400A098B7C2D0,VolumeLabel,VOL1,VolumeNumber,7,Slot,12,DriveStatus,00000003",
                 RunOne("Format-ESeriesEventLog (Record (Sample SystemEvent)) $ec $bc")
@@ -104,6 +104,27 @@ namespace GaldaLor.ESeries.PowerShell.Tests
                 "ControllerId,1,Model,CTRLA001,WorldWideName,200400A098B7C2D0,Slot,5,DriveStatus,00000011",
                 RunOne("Format-ESeriesEventLog (Record (Sample OperationalEvent)) $ec $bc")
             );
+
+            // A placeholder above the property count stays as it is.
+            Assert.Contains
+            (
+                ",Message,Path 2 to controller B failed over %10 times.,",
+                RunOne("$ec.Events.Event[1].LogMessageText = 'Path %8 to controller %9 failed over %10 times.'; Format-ESeriesEventLog (Record (Sample OperationalEvent)) $ec $bc")
+            );
+
+            // A record without an opcode takes the default opcode.
+            Assert.StartsWith
+            (
+                Header(200, 16, 5, 3, "Warning", 1, "N/A", 77),
+                RunOne("Format-ESeriesEventLog (Record ((Sample OperationalEvent) -replace '<Opcode>0</Opcode>', '')) $ec $bc")
+            );
+
+            // A second version of a component in the base file leaves the first one's fields alone.
+            Assert.EndsWith
+            (
+                ",Slot,5,DriveStatus,00000011",
+                RunOne("$d = $bc.SelectSingleNode(\"//*[@Id='DRIVE']\").Clone(); $d.Version = '2'; [void]$bc.DocumentElement.AppendChild($d); Format-ESeriesEventLog (Record (Sample OperationalEvent)) $ec $bc")
+            );
         }
 
         [Fact]
@@ -113,6 +134,13 @@ namespace GaldaLor.ESeries.PowerShell.Tests
             (
                 Header(300, 20, 0, 4, "Information", 1, "N/A", 5121) + "Message,Volume VOL1 is online; no action needed.,EventData,0102",
                 RunOne("Format-ESeriesEventLog (Record (Sample UndefinedEvent)) $ec $bc")
+            );
+
+            // A record without binary data has an empty EventData.
+            Assert.EndsWith
+            (
+                ",Message,Volume VOL1 is online; no action needed.,EventData,",
+                RunOne("Format-ESeriesEventLog (Record ((Sample UndefinedEvent) -replace '<Binary>0102</Binary>', '')) $ec $bc")
             );
         }
 
@@ -139,11 +167,17 @@ namespace GaldaLor.ESeries.PowerShell.Tests
         [Fact]
         public void ErrorPathsLeaveOutWhatCannotBeRead()
         {
-            // A component missing from the base file is reported and the line goes on.
+            // A component or sub-component missing from the base file is reported and the line
+            // goes on, past the missing component's length where its header gives one.
+            string[] console;
+            string[] lines = Run("$d = $bc.SelectSingleNode(\"//*[@Id='DRIVE']\"); [void]$d.ParentNode.RemoveChild($d); Format-ESeriesEventLog (Record (Sample OperationalEvent)) $ec $bc; Format-ESeriesEventLog (Record (Sample SystemEvent)) $ec $bc", out console);
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith(",ControllerId,1,Model,CTRLA001,WorldWideName,200400A098B7C2D0,>>>ERROR: ComponentNotFound(1;6) <<<,", lines[0]);
+            Assert.EndsWith(",VolumeLabel,VOL1,VolumeNumber,7,>>>ERROR: ComponentNotFound(1;0) <<<,", lines[1]);
             Assert.EndsWith
             (
-                ",ControllerId,1,Model,CTRLA001,WorldWideName,200400A098B7C2D0,>>>ERROR: ComponentNotFound(1;6) <<<,",
-                RunOne("$d = $bc.SelectSingleNode(\"//*[@Id='DRIVE']\"); [void]$d.ParentNode.RemoveChild($d); Format-ESeriesEventLog (Record (Sample OperationalEvent)) $ec $bc")
+                ",SequenceNumber,43,>>>ERROR: ComponentNotFound(1;18) <<<,,Slot,5,DriveStatus,00000011",
+                RunOne("$c = $bc.SelectSingleNode(\"//*[@Id='CONTROLLER']\"); [void]$c.ParentNode.RemoveChild($c); Format-ESeriesEventLog (Record (Sample OperationalEvent)) $ec $bc")
             );
 
             // A level outside 1..4 leaves the header fields out.
@@ -154,7 +188,6 @@ namespace GaldaLor.ESeries.PowerShell.Tests
             );
 
             // A record without exactly one Channel writes nothing.
-            string[] console;
             Assert.Empty(Run("Format-ESeriesEventLog (Record ((Sample SystemEvent) -replace '<Channel>System</Channel>', '')) $ec $bc", out console));
             Assert.Equal(new[] { "ERROR >>> item mismatch" }, console);
         }
