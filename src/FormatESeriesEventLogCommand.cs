@@ -216,7 +216,7 @@ namespace GaldaLor.ESeries.PowerShell.Commands
             {
                 // When no event definition matches, the raw binary text is written as EventData
                 // without decoding, and the method ends here.
-                m_FormattedEventLog.AppendFormat("Message,{0},EventData,{1}", eventMessage, (baseComponentData == null) ? "" : baseComponentData.InnerText.ToString());
+                m_FormattedEventLog.AppendFormat("Message,{0},EventData,{1}", eventMessage, (baseComponentData == null) ? "" : baseComponentData.InnerText);
 
                 WriteObject(m_FormattedEventLog.ToString()); 
 
@@ -225,9 +225,7 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                 return;
             }
 
-            var eventLogMessageTextAttr = eventNode["ec:LogMessageText"];
-
-            String eventLogMessageText = eventLogMessageTextAttr.InnerText;
+            String eventLogMessageText = eventNode["ec:LogMessageText"].InnerText;
 
             if (!String.IsNullOrEmpty(eventLogMessageText))
             {
@@ -263,14 +261,14 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                                 (
                                     "FormatEventLogEntry: " +
                                     value + ";" +
-                                    eventDataList[0].InnerText.ToString() + ":"
+                                    eventDataList[0].InnerText + ":"
                                 );
 
                                 eventMessage =
                                 eventMessage.Replace
                                 (
                                     value,
-                                    eventDataList[0].InnerText.ToString()
+                                    eventDataList[0].InnerText
                                 );
                             }
                             else
@@ -279,14 +277,14 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                                 (
                                     "FormatEventLogEntry: " +
                                     value + ";" +
-                                    eventDataList[i - 1].InnerText.ToString() + ":"
+                                    eventDataList[i - 1].InnerText + ":"
                                 );
 
                                 eventMessage =
                                 eventMessage.Replace
                                 (
                                     value,
-                                    eventDataList[i - 1].InnerText.ToString()
+                                    eventDataList[i - 1].InnerText
                                 );
                             }
                         }
@@ -325,7 +323,7 @@ namespace GaldaLor.ESeries.PowerShell.Commands
             (
                 "Message,{0},EventData,{1}",
                 eventMessage,
-                baseComponentData.InnerText.ToString()
+                baseComponentData.InnerText
             );
 
             // The offset must be set back to zero before decoding starts, so that the binary data
@@ -679,8 +677,7 @@ namespace GaldaLor.ESeries.PowerShell.Commands
                     {
                         // Decimal display works only on swapped numeric text that fits in a signed
                         // 32-bit value; "FFFFFFFF" gives -1, and longer text throws.
-                        Int32 temp = Convert.ToInt32(result, 16);
-                        return temp.ToString();
+                        return Convert.ToInt32(result, 16).ToString();
                     }
                 case "String":
                     {
