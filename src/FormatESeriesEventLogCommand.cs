@@ -373,12 +373,12 @@ namespace GaldaLor.ESeries.PowerShell.Commands
             {
                 // This reads the event definition's attributes, not the attributes of the current
                 // sequence item, so the Log test gives the same result on every pass.
-                XmlAttributeCollection baseComponentDataSequenceAttrList = eventNode.Attributes;
+                XmlAttributeCollection eventAttributeList = eventNode.Attributes;
 
                 int componentVersion = 0;
                 int componentLength = 0;
 
-                if (String.Compare(baseComponentDataSequenceAttrList.GetNamedItem("Log").Value, "System") != 0)
+                if (String.Compare(eventAttributeList.GetNamedItem("Log").Value, "System") != 0)
                 {
                     // On non-System logs, each component starts with a header giving its version
                     // and length, and reading it moves the offset past the header.
